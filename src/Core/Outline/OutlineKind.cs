@@ -1,0 +1,4 @@
+namespace Cordyceps.Core.Outline
+{
+    public enum OutlineKind { Component, Parameter, Slider, Panel, Toggle, ValueList }
+}

@@ -1,0 +1,4 @@
+namespace Cordyceps.Core.Sweep
+{
+    public enum SweepControlKind { Slider, ValueList, Toggle }
+}
