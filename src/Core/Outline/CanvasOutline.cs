@@ -251,7 +251,7 @@ namespace Cordyceps.Core.Outline
             var parts = new List<string> { line };
 
             // a plain value object keeps its number here rather than a line of its own
-            bool self = n.Kind != OutlineKind.Object;
+            bool self = n.Kind != OutlineKind.Component;
             foreach (var input in n.Inputs)
             {
                 string s = null, prefix = self ? "" : input.Name + " ";
@@ -395,7 +395,7 @@ namespace Cordyceps.Core.Outline
                     if (outside.Count == 0) continue;
                     // one entry per group outside rather than per node; a loose node keeps its own line
                     var targets = outside.Select(r => { var g = m.OutermostGroup(r); return g != null ? Clip(g.Title, 32) : Label(m.NodeById[r]); }).Distinct().ToList();
-                    string from = node.Kind == OutlineKind.Object ? node.Name + "." + o.Name : node.Name;
+                    string from = node.Kind == OutlineKind.Component ? node.Name + "." + o.Name : node.Name;
                     result.Add($"{from} ({o.Items}) → {Join(targets, MaxDestinations, ", ")}");
                 }
             }
@@ -409,7 +409,7 @@ namespace Cordyceps.Core.Outline
         static string Ref(OutlineModel m, OutlineSource s)
         {
             if (s.NodeId == null || !m.NodeById.TryGetValue(s.NodeId, out var n)) return s.Label ?? "?";
-            return n.Kind == OutlineKind.Object && s.Port != null ? n.Name + "." + s.Port : n.Name;
+            return n.Kind == OutlineKind.Component && s.Port != null ? n.Name + "." + s.Port : n.Name;
         }
 
         /// <summary>An object outside the section being read, for an edge line in one of its boxes: the other end says which group it is, with the box's own addressing kept for anyone who reads further.</summary>

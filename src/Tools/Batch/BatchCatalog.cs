@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Cordyceps.Core;
 using Cordyceps.Core.Batch;
-using Grasshopper.Instances;
+using static Grasshopper.Instances;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 

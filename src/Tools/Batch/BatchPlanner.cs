@@ -369,7 +369,7 @@ internal sealed class BatchPlanner
                 string bare = entry.TypeText.Split('/').Last().Trim();
                 bool bothKinds = resolution.Candidates.Any(x => x.IsParam)
                     && resolution.Candidates.Any(x => !x.IsParam)
-                    && entry.Kind == CreateKind.Component;
+                    && entry.Kind == CreateKind.Type;
                 string forms = bothKinds
                     ? " Write 'Category/Name' (e.g. '" + resolution.Candidates.First(x => !x.IsParam).Category + "/" + bare
                       + "') or use \"param\": \"" + bare + "\""

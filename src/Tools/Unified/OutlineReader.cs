@@ -3,7 +3,7 @@ using Cordyceps.Core;
 using Cordyceps.Core.Batch;
 using Cordyceps.Core.Outline;
 using Cordyceps.Tools.Batch;
-using Grasshopper.Instances;
+using static Grasshopper.Instances;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Special;
@@ -131,7 +131,7 @@ internal static class OutlineReader
         }
 
         bool isComponent = obj is IGH_Component;
-        foreach (IGH_Param input in obj.LiveInputs())
+        foreach (IGH_Param input in BatchItem.LiveInputs(obj))
         {
             OutlinePort port = new() { Name = input.NickName, Modifiers = Modifiers(input) };
             foreach (IGH_Param source in input.Sources)
@@ -148,7 +148,7 @@ internal static class OutlineReader
             node.Inputs.Add(port);
         }
 
-        foreach (IGH_Param output in obj.LiveOutputs())
+        foreach (IGH_Param output in BatchItem.LiveOutputs(obj))
         {
             OutlineOutput port = new() { Name = output.NickName, Items = output.VolatileDataCount,
                 Modifiers = Modifiers(output) };
