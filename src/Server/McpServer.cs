@@ -75,12 +75,13 @@ public sealed class McpServer : IDisposable
     private void Answer(HttpListenerContext http)
     {
         using HttpListenerResponse response = http.Response;
+        response.KeepAlive = false;
         if (http.Request.Url?.AbsolutePath != "/mcp") { response.StatusCode = 404; return; }
         if (http.Request.HttpMethod != "POST") { response.StatusCode = 405; return; }
         string body;
         using (var reader = new StreamReader(http.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
         string reply = Handle(body);
-        if (reply == null) { response.StatusCode = 202; return; }
+        if (reply == null) { response.StatusCode = 202; response.ContentLength64 = 0; return; }
         byte[] bytes = Encoding.UTF8.GetBytes(reply);
         response.ContentType = "application/json";
         response.ContentLength64 = bytes.Length;
