@@ -38,7 +38,7 @@ namespace Grasshopper.Kernel
         public virtual string TypeName =>
             typeof(T).IsAbstract || typeof(T).IsInterface ? "Generic Data" : ((IGH_Goo)Activator.CreateInstance(typeof(T))).TypeName;
 
-        public GH_Structure<T> Data { get; } = new();
+        protected GH_Structure<T> Data { get; } = new();
         public IGH_Structure VolatileData => Data;
         public int VolatileDataCount => Data.DataCount;
 
@@ -79,9 +79,11 @@ namespace Grasshopper.Kernel
         }
 
         /// <summary>Gathers the data from the sources, or the object's own data where nothing is wired.</summary>
-        public void ClearData() => Data.Clear();
+        void IGH_ParamData.ClearData() => Data.Clear();
 
-        public void CollectData()
+        void IGH_ParamData.CollectData() => CollectData();
+
+        private void CollectData()
         {
             Data.Clear();
             if (_sources.Count == 0) CollectOwnData();
@@ -94,9 +96,11 @@ namespace Grasshopper.Kernel
 
         protected virtual void CollectOwnData() { }
 
-        public void AddItem(object value, GH_Path path) => Data.Append(Cast(GH_Convert.ToGoo(value)), path);
+        void IGH_ParamData.AddItem(object value, GH_Path path) => Data.Append(Cast(GH_Convert.ToGoo(value)), path);
 
-        public void PostProcessData()
+        void IGH_ParamData.PostProcessData() => PostProcessData();
+
+        private void PostProcessData()
         {
             if (Simplify) Data.Simplify();
             if (DataMapping == GH_DataMapping.Flatten) Data.Flatten();
