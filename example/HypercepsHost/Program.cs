@@ -2,7 +2,7 @@
  * Plays Grasshopper's part, and no more: loads the plug-in into the stand-in's component server,
  * opens an empty document on the active canvas, places the start component with its input on and
  * the port from the command line, solves, and serves until Ctrl+C or the end of standard input.
- * Typing "off" or "on" flips the component's input, as a person would click its toggle.
+ * Typing "off" or "on" flips the component's input, as a person would click its toggle; "undo" is Ctrl+Z.
  */
 using Cordyceps;
 using Cordyceps.Components;
@@ -30,6 +30,7 @@ new Thread(() =>
     while ((line = Console.ReadLine()) != null)
     {
         if (line.Trim() is "on" or "off") Switch(line.Trim() == "on");
+        if (line.Trim() == "undo") doc.UndoServer.Undo();
     }
     done.Set();
 }) { IsBackground = true }.Start();
