@@ -55,7 +55,6 @@ namespace Grasshopper.Kernel
     {
         int Iteration { get; }
         bool GetData<T>(int index, ref T destination);
-        bool GetDataList<T>(int index, List<T> list);
         bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : class, IGH_Goo;
         bool SetData(int index, object data);
         bool SetDataList(int index, IEnumerable data);
@@ -155,15 +154,6 @@ namespace Grasshopper.Kernel
                 var branch = _branches?[index];
                 if (branch == null || branch.Count == 0) return false;
                 return TryUnwrap(branch[Math.Min(Iteration, branch.Count - 1)], out destination);
-            }
-
-            public bool GetDataList<T>(int index, List<T> list)
-            {
-                var branch = _branches?[index];
-                if (branch == null || branch.Count == 0) return false;
-                foreach (var goo in branch)
-                    if (TryUnwrap(goo, out T value)) list.Add(value);
-                return true;
             }
 
             public bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : class, IGH_Goo
