@@ -1,8 +1,7 @@
 /*
  * The plug-in's hold on Grasshopper's UI thread: made on that thread when the server starts, it runs
- * a tool's work there and hands back the result, and tells SolverState how long each call waited.
+ * a tool's work there and hands back the result, and tells SolverState when a call waits and arrives.
  */
-using System.Diagnostics;
 using Cordyceps.Core;
 
 namespace Cordyceps.Tools;
@@ -21,10 +20,10 @@ public sealed class GrasshopperContext
     {
         T result = default;
         Exception failure = null;
-        var clock = Stopwatch.StartNew();
+        SolverState.Shared.Waiting();
         _ui.Send(_ =>
         {
-            SolverState.Shared.Marshalled(clock.Elapsed);
+            SolverState.Shared.Arrived();
             try { result = work(); }
             catch (Exception error) { failure = error; }
         }, null);
@@ -45,6 +44,7 @@ public sealed class SolverState
     private Grasshopper.Kernel.GH_Document _watched;
     private bool _solving;
     private UiLiveness _ui = UiLiveness.Unknown;
+    private DateTime? _waitingSince;
 
     /// <summary>Follows the solutions of <paramref name="doc"/>, the active document.</summary>
     public void Watch(Grasshopper.Kernel.GH_Document doc)
@@ -62,15 +62,25 @@ public sealed class SolverState
     private void OnStart(object sender, EventArgs e) { lock (_lock) _solving = true; }
     private void OnEnd(object sender, EventArgs e) { lock (_lock) _solving = false; }
 
-    /// <summary>A marshalled call reached the UI thread after <paramref name="waited"/>.</summary>
-    internal void Marshalled(TimeSpan waited)
+    /// <summary>A call is being marshalled to the UI thread.</summary>
+    internal void Waiting()
     {
-        lock (_lock) _ui = waited > BlockedAfter ? UiLiveness.Blocked : UiLiveness.Responsive;
+        lock (_lock) _waitingSince ??= DateTime.UtcNow;
+    }
+
+    /// <summary>The marshalled call reached the UI thread: it answers again.</summary>
+    internal void Arrived()
+    {
+        lock (_lock) { _waitingSince = null; _ui = UiLiveness.Responsive; }
     }
 
     public Snapshot Derive()
     {
-        lock (_lock) return new Snapshot(_solving, _ui == UiLiveness.Blocked);
+        lock (_lock)
+        {
+            if (_waitingSince != null && DateTime.UtcNow - _waitingSince > BlockedAfter) _ui = UiLiveness.Blocked;
+            return new Snapshot(_solving, _ui == UiLiveness.Blocked);
+        }
     }
 
     public sealed record Snapshot(bool Solving, bool ModalInferred);
