@@ -40,7 +40,6 @@ namespace Grasshopper.Kernel.Data
         public int PathCount => _paths.Count;
         public IList<GH_Path> Paths => _paths.AsReadOnly();
         public IList get_Branch(GH_Path path) => _branches.TryGetValue(path, out var b) ? b : null;
-        public List<T> Branch(int index) => _branches[_paths[index]];
 
         public IEnumerable<IGH_Goo> AllData(bool skipNulls) =>
             _paths.SelectMany(p => _branches[p]).Where(g => !skipNulls || g != null).Cast<IGH_Goo>();
