@@ -201,6 +201,14 @@ namespace Grasshopper.Kernel
             }
         }
 
+        private static IGH_Param Named(IGH_Param p, string name, string nickname, GH_ParamAccess access)
+        {
+            p.Name = name;
+            p.NickName = nickname;
+            p.Access = access;
+            return p;
+        }
+
         public sealed class GH_InputParamManager
         {
             private readonly GH_Component _owner;
@@ -209,12 +217,9 @@ namespace Grasshopper.Kernel
 
             public IGH_Param this[int index] => _owner.Params.Input[index];
 
-            public int AddParameter(IGH_Param p, string name, string nickname, string description, GH_ParamAccess access)
+            private int AddParameter(IGH_Param p, string name, string nickname, string description, GH_ParamAccess access)
             {
-                p.Name = name;
-                p.NickName = nickname;
-                p.Access = access;
-                _owner.Params.RegisterInputParam(p);
+                _owner.Params.RegisterInputParam(Named(p, name, nickname, access));
                 return _owner.Params.Input.Count - 1;
             }
 
@@ -243,12 +248,9 @@ namespace Grasshopper.Kernel
 
             internal GH_OutputParamManager(GH_Component owner) => _owner = owner;
 
-            public int AddParameter(IGH_Param p, string name, string nickname, string description, GH_ParamAccess access)
+            private int AddParameter(IGH_Param p, string name, string nickname, string description, GH_ParamAccess access)
             {
-                p.Name = name;
-                p.NickName = nickname;
-                p.Access = access;
-                _owner.Params.RegisterOutputParam(p);
+                _owner.Params.RegisterOutputParam(Named(p, name, nickname, access));
                 return _owner.Params.Output.Count - 1;
             }
 
