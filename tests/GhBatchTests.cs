@@ -37,6 +37,10 @@ public class GhBatchTests
 
         _doc.UndoServer.Undo();
         Assert.Empty(_doc.Objects);
+
+        // A new object left in error after the solve says so.
+        var bad = Batch(components: "[{\"ref\":\"t\",\"panel\":\"abc\"},{\"ref\":\"n\",\"param\":\"Number\"}]", wires: "[[\"t\",\"n\"]]");
+        Assert.Equal("n Error Data conversion failed from Text to Number", string.Join("|", bad["runtime"]!.Select(n => $"{n["ref"]} {n["level"]} {n["message"]}")));
     }
 
     [Fact]

@@ -186,6 +186,7 @@ internal static class BatchRunner
     static string Signature(IGH_ActiveObject a)
     {
         return a.RuntimeMessageLevel.ToString()
+            + "|" + string.Join("\n", a.RuntimeMessages(GH_RuntimeMessageLevel.Error))
             + "|" + string.Join("\n", a.RuntimeMessages(GH_RuntimeMessageLevel.Warning))
             + "|" + string.Join("\n", a.RuntimeMessages(GH_RuntimeMessageLevel.Remark));
     }
@@ -231,8 +232,9 @@ internal static class BatchRunner
 
         (GH_RuntimeMessageLevel Level, int Order)[] levels =
         {
-            (GH_RuntimeMessageLevel.Warning, 0),
-            (GH_RuntimeMessageLevel.Remark, 1),
+            (GH_RuntimeMessageLevel.Error, 0),
+            (GH_RuntimeMessageLevel.Warning, 1),
+            (GH_RuntimeMessageLevel.Remark, 2),
         };
         foreach (var (level, order) in levels)
         {
