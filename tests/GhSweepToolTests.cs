@@ -76,11 +76,11 @@ public class GhSweepToolTests
     {
         TestCanvas.Open();
         var built = JObject.Parse(new GhBatchTool(TestCanvas.Context()).GhBatch(
-            components: "[{\"ref\":\"v\",\"valueList\":{\"items\":[{\"name\":\"Box\",\"value\":1},{\"name\":\"Ball\",\"value\":2}],\"selected\":1}},{\"ref\":\"t\",\"toggle\":true}]"));
+            components: "[{\"ref\":\"v\",\"valueList\":{\"items\":[{\"name\":\"Box\",\"value\":1},{\"name\":\"Ball\",\"value\":2},{\"name\":\"Box\",\"value\":3}],\"selected\":1}},{\"ref\":\"t\",\"toggle\":true}]"));
         Assert.True((bool)built["success"], built.ToString());
 
         var list = Sweep("v", watch: "v");
-        Assert.Equal(new[] { "Box → v 1 [1]", "Ball → v 1 [2]" }, Rows(list).Select(r => r.Split(" · ")[0]));
+        Assert.Equal(new[] { "Box → v 1 [1]", "Ball → v 1 [2]", "Box → v 1 [3]" }, Rows(list).Select(r => r.Split(" · ")[0]));
         var toggle = Sweep("t", watch: "[\"t\"]");
         Assert.Equal(new[] { "false → t 1 [false]", "true → t 1 [true]" }, Rows(toggle).Select(r => r.Split(" · ")[0]));
         Assert.EndsWith("was true", (string)toggle["control"]);

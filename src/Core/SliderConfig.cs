@@ -57,7 +57,8 @@ public static class SliderConfig
         double number = 0;
         // Invariant culture with group separators, so "1,000.5" reads as 1000.5.
         bool valid = !string.IsNullOrEmpty(value)
-                     && double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out number);
+                     && double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out number)
+                     && Math.Abs(number) < (double)decimal.MaxValue;
         return new SliderConfigPlan(
             setMin, setMin ? (decimal)min : 0,
             setMax, setMax ? (decimal)max : 0,

@@ -136,6 +136,10 @@ namespace Cordyceps.Core.Sweep
             {
                 tokens = DefaultValues(control, errors);
                 if (tokens == null) return steps;
+                // A value list's items are taken by position, so an item whose name repeats an
+                // earlier one is still a step of its own.
+                if (control.Kind == SweepControlKind.ValueList)
+                    return control.Items.Select((n, i) => new SweepStep { Label = n, Index = i }).ToList();
             }
             else
             {
@@ -279,8 +283,8 @@ namespace Cordyceps.Core.Sweep
             // "2" or the float 2.0 is never treated as one.
             if (index < 0 && token.Type == JTokenType.Integer)
             {
-                int number = token.Value<int>();
-                if (number >= 0 && number < c.Items.Count) index = number;
+                double number = (double)token;
+                if (number >= 0 && number < c.Items.Count) index = (int)number;
             }
             if (index < 0)
             {
@@ -298,8 +302,8 @@ namespace Cordyceps.Core.Sweep
             // ParseHelpers.TryParseBool accepts; anything else, including 2 or a float, is an
             // error.
             if (token.Type == JTokenType.Boolean) flag = token.Value<bool>();
-            else if (token.Type == JTokenType.Integer && (token.Value<int>() == 0 || token.Value<int>() == 1))
-                flag = token.Value<int>() == 1;
+            else if (token.Type == JTokenType.Integer && ((double)token == 0 || (double)token == 1))
+                flag = (double)token == 1;
             else if (token.Type == JTokenType.String && ParseHelpers.TryParseBool(token.Value<string>(), out bool parsed))
                 flag = parsed;
 
@@ -323,6 +327,7 @@ namespace Cordyceps.Core.Sweep
                 // A JSON number past decimal's range (values=[1e40]) is the operator's mistake, not the
                 // tool's: a per-value error, not an exception through the call.
                 catch (OverflowException) { return false; }
+                catch (InvalidCastException) { return false; }
             }
             return token.Type == JTokenType.String && decimal.TryParse(token.Value<string>(),
                 NumberStyles.Float, CultureInfo.InvariantCulture, out value);
