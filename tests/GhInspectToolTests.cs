@@ -155,5 +155,6 @@ public class GhInspectToolTests
         var detail = Inspect(group: "Frame")["groups"][0];
         Assert.Equal("Holds the roof", (string)detail["authorDescription"]);
         Assert.Equal("Load = 2 kN", (string)detail["authorProperties"]);
+        Assert.False(LichenThallus.TryReadMetadata(LichenThallus.Owner(doc.Objects, Guid.NewGuid()), out _, out _));
     }
 }

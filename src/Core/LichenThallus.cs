@@ -93,7 +93,7 @@ public static class LichenThallus
         {
             // Any failure while writing or reading is logged as a warning and reported as false
             // instead of thrown.
-            DebugLog.Warn($"Could not read Lichen Thallus '{thallus!.NickName}': {ex.Message}");
+            DebugLog.Warn($"Could not read Lichen Thallus '{thallus?.NickName}': {ex.Message}");
             return false;
         }
     }
