@@ -109,6 +109,8 @@ namespace Cordyceps.Core.Batch
             if (Guid.TryParse(rest, out guid))
             {
                 var byId = catalog.ByGuid(guid);
+                if (byId != null && paramsOnly && !byId.IsParam)
+                    return new TypeResolution { Kind = TypeResolutionKind.NotFound, NonParamMatches = { byId } };
                 return byId != null
                     ? new TypeResolution { Kind = TypeResolutionKind.Resolved, Match = byId, UsedDeprecated = byId.Deprecated }
                     : new TypeResolution { Kind = TypeResolutionKind.GuidNotInstalled };

@@ -179,6 +179,7 @@ namespace Cordyceps.Tools.Batch
             }
 
             List<BatchItem> holders = _byNickname.TryGetValue(target, out var list) ? new List<BatchItem>(list) : new List<BatchItem>();
+            if (holders.Any(i => !i.Deleted)) holders.RemoveAll(i => i.Deleted);
             if (holders.Count > 1)
             {
                 string names = string.Join(", ", holders.Take(5).Select(i => i.IsNew ? "'" + i.Ref + "' (new)" : Prefix(i.Obj.InstanceGuid)));
