@@ -376,9 +376,8 @@ namespace Cordyceps.Core.Batch
             var maxOps = ReadCount("options", obj, "maxOperations", errors);
             if (maxOps != null)
             {
-                const int HardMaxOperations = 5000;
-                if (maxOps.Value < 1 || maxOps.Value > HardMaxOperations)
-                    errors.Add("options.maxOperations: must be 1-" + HardMaxOperations);
+                if (maxOps.Value < 1 || maxOps.Value > BatchOptions.MaxOperationsCeiling)
+                    errors.Add("options.maxOperations: must be 1-" + BatchOptions.MaxOperationsCeiling);
                 else options.MaxOperations = maxOps.Value;
             }
 
@@ -388,9 +387,8 @@ namespace Cordyceps.Core.Batch
             var timeout = ReadNumber("options", obj, "timeoutSeconds", errors);
             if (timeout != null)
             {
-                const double HardMaxTimeoutSeconds = 110;
-                if (timeout.Value <= 0 || timeout.Value > HardMaxTimeoutSeconds)
-                    errors.Add("options.timeoutSeconds: must be more than 0 and at most " + HardMaxTimeoutSeconds);
+                if (timeout.Value <= 0 || timeout.Value > BatchOptions.TimeoutCeilingSeconds)
+                    errors.Add("options.timeoutSeconds: must be more than 0 and at most " + BatchOptions.TimeoutCeilingSeconds);
                 else options.TimeoutSeconds = timeout.Value;
             }
 

@@ -59,7 +59,7 @@ public class GhBatchTool
             return Failure("the batch is empty: give at least one of components, set, insert, wires, disconnect, delete or groups");
         if (spec.OperationCount > spec.Options.MaxOperations)
             return Failure($"the batch has {spec.OperationCount} entries; the limit is {spec.Options.MaxOperations} " +
-                $"(options.maxOperations, at most {5000}). Split it into blocks");
+                $"(options.maxOperations, at most {BatchOptions.MaxOperationsCeiling}). Split it into blocks");
 
         var timeout = TimeSpan.FromSeconds(spec.Options.TimeoutSeconds);
         var waited = Stopwatch.StartNew();
