@@ -58,7 +58,7 @@ namespace Cordyceps.Core.Batch
         public IReadOnlyList<TypeCandidate> ByName(string name)
         {
             List<TypeCandidate> found;
-            return _byName.TryGetValue((name ?? string.Empty).ToLowerInvariant(), out found) ? found : (IReadOnlyList<TypeCandidate>)Array.Empty<TypeCandidate>();
+            return _byName.TryGetValue((name ?? string.Empty).ToLowerInvariant(), out found) ? found : Array.Empty<TypeCandidate>();
         }
 
         public TypeCandidate ByGuid(Guid id)

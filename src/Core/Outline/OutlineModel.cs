@@ -174,7 +174,7 @@ public sealed class OutlineModel
     public OutlineGroup? OutermostGroup(string nodeId)
     {
         var g = InnermostGroup(nodeId);
-        var guard = new System.Collections.Generic.HashSet<string>();
+        var guard = new HashSet<string>();
         while (g != null && ParentById.TryGetValue(g.Id, out var pid) && guard.Add(g.Id))
             g = GroupById[pid];
         return g;

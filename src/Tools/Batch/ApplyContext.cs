@@ -58,7 +58,7 @@ internal sealed class ApplyContext
         NewParams.Contains(p) || NewObjects.Contains(Owner(p));
 
     public static IGH_DocumentObject Owner(IGH_Param p) =>
-        (IGH_DocumentObject)p.Attributes?.GetTopLevel?.DocObject ?? p;
+        p.Attributes?.GetTopLevel?.DocObject ?? p;
 
     private readonly HashSet<Guid> _wires = [];
 

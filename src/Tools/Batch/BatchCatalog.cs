@@ -20,12 +20,12 @@ namespace Cordyceps.Tools.Batch
         /// </summary>
         public static TypeCatalog Get()
         {
-            System.Collections.Generic.IList<IGH_ObjectProxy> proxies = ComponentServer.ObjectProxies;
+            IList<IGH_ObjectProxy> proxies = ComponentServer.ObjectProxies;
             lock (_lock)
             {
                 if (_cached != null && _cachedCount == proxies.Count) return _cached;
 
-                var groups = new Dictionary<Guid, string>();
+                var plugins = new Dictionary<Guid, string>();
                 DeprecationRegistry deprecated = DeprecationRegistry.Instance;
                 var candidates = new List<TypeCandidate>(proxies.Count);
                 foreach (IGH_ObjectProxy p in proxies)
@@ -39,11 +39,11 @@ namespace Cordyceps.Tools.Batch
                                                dependency is an unusable proxy, not a crash */ }
                     }
 
-                    if (!groups.TryGetValue(p.LibraryGuid, out string plugin))
+                    if (!plugins.TryGetValue(p.LibraryGuid, out string plugin))
                     {
                         GH_AssemblyInfo a = ComponentServer.FindAssembly(p.LibraryGuid);
                         plugin = a == null ? null : a.IsCoreLibrary ? "Grasshopper" : a.Name;
-                        groups[p.LibraryGuid] = plugin;
+                        plugins[p.LibraryGuid] = plugin;
                     }
 
                     candidates.Add(new TypeCandidate
@@ -64,8 +64,7 @@ namespace Cordyceps.Tools.Batch
 
         public static IGH_DocumentObject Emit(Guid componentGuid)
         {
-            IGH_DocumentObject obj = ComponentServer.EmitObject(componentGuid);
-            return obj;
+            return ComponentServer.EmitObject(componentGuid);
         }
 
         public static readonly Guid PanelGuid = new Guid("59e0b89a-e487-49f8-bab8-b5bab16be14c");

@@ -381,8 +381,7 @@ internal sealed class BatchPlanner
 
             case TypeResolutionKind.CategoryMissing:
             {
-                Cordyceps.Core.PluginInfo plugin = Cordyceps.Core.PluginRegistry.Instance
-                    .GetPluginForCategory(resolution.Category);
+                PluginInfo plugin = PluginRegistry.Instance.GetPluginForCategory(resolution.Category);
                 _errors.Add(plugin == null
                     ? path + ": no installed plugin provides the category '" + resolution.Category + "'"
                     : path + ": no installed plugin provides '" + resolution.Category + "'. "
@@ -485,7 +484,7 @@ internal sealed class BatchPlanner
             return null;
         }
         int found = items.FindIndex(kv => kv.Key == spec.SelectedName);
-        return found < 0 ? (int?)null : found;
+        return found < 0 ? null : found;
     }
 
     /// <summary>Unique in the canvas and not another item's ref in this batch; true when the item may have it.</summary>
@@ -848,7 +847,7 @@ internal sealed class BatchPlanner
         string path = s.Path;
         List<KeyValuePair<string, string>> items = s.ValueList?.Items
             ?? list.ListItems.Select(i => new KeyValuePair<string, string>(i.Name, i.Expression)).ToList();
-        int? select = s.ValueList != null ? SelectionIndex(s.ValueList, items) : (int?)null;
+        int? select = s.ValueList != null ? SelectionIndex(s.ValueList, items) : null;
         if (s.ValueList != null && s.ValueList.HasSelection && select == null)
         {
             _errors.Add(path + ".valueList.selected: no item '" + (s.ValueList.SelectedName ?? s.ValueList.SelectedIndex.ToString())
