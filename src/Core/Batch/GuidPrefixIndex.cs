@@ -34,9 +34,9 @@ public sealed class GuidPrefixIndex
         }
         else
         {
-            var at2 = ~at;
-            if (at2 > 0) neighbour = Math.Max(neighbour, CommonPrefix(full, _sorted[at2 - 1]));
-            if (at2 < _sorted.Length) neighbour = Math.Max(neighbour, CommonPrefix(full, _sorted[at2]));
+            var insertion = ~at;
+            if (insertion > 0) neighbour = Math.Max(neighbour, CommonPrefix(full, _sorted[insertion - 1]));
+            if (insertion < _sorted.Length) neighbour = Math.Max(neighbour, CommonPrefix(full, _sorted[insertion]));
         }
         // one character past the longest shared prefix distinguishes it
         return full.Substring(0, Math.Min(full.Length, Math.Max(MinimumLength, neighbour + 1)));

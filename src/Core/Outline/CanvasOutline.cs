@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Cordyceps.Core.Outline
 {
-    /// <summary>Turns the canvas into the small, scoped picture an LLM reads first (docs/context-system.md): an outline that fits in a screenful however big the file is, and a neighbourhood. Pure data → JSON; the Rhino adapter only supplies the reader and the selection.</summary>
+    /// <summary>Turns the canvas into the small, scoped picture an LLM reads first: an outline that fits in a screenful however big the file is, and a neighbourhood. Pure data → JSON; the Rhino adapter only supplies the reader and the selection.</summary>
     public static class CanvasOutline
     {
         /// <summary>Caps follow the mind-map pattern: render everything cheap, cap the count, and send the cap with the picture.</summary>

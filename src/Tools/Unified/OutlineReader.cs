@@ -42,7 +42,7 @@ internal static class OutlineReader
             GH_Group owner = LichenThallus.Owner(groups, endpoint.InstanceGuid);
             endpointLabel[endpoint.InstanceGuid] = "THALLUS " + (owner?.NickName ?? "?");
             if (owner is null) continue;
-            if (endpoint is IGH_Component lerp && lerp.Params.Output.Any(p => p.Recipients.Count > 0))
+            if (endpoint is IGH_Component endpointComponent && endpointComponent.Params.Output.Any(p => p.Recipients.Count > 0))
                 exposed.Add(owner.InstanceGuid);
         }
 
